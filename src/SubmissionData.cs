@@ -130,7 +130,7 @@ namespace PayGateGDPR {
                             if (!sub.Contains("CONTRA")) {
                                 // Fixed offsets: sort code 0-5, account 6-13, transaction code
                                 // 15-16, outbound sort code 17-22 and account 23-30, amount 35-45,
-                                // name 64-81, reference 82-99. A kept record shorter than 100
+                                // reference 64-81, name 82-99. A kept record shorter than 100
                                 // characters makes Substring throw.
                                 string SortCode = sub.Substring(0, 6);
                                 string AccountNumber = sub.Substring(6, 8);
@@ -139,9 +139,9 @@ namespace PayGateGDPR {
                                 string OutboundAccountNumber = sub.Substring(23, 8);
                                 // The amount is held in hundredths, so 00000012345 becomes 123.45.
                                 double Amount = int.Parse(sub.Substring(35, 11)) / 100.0;
-                                string reference = sub.Substring(82, 18).Trim();
+                                string reference = sub.Substring(64, 18).Trim();
 
-                                string AccountName = sub.Substring(64, 18).Trim();
+                                string AccountName = sub.Substring(82, 18).Trim();
 
                                 DateTime ProcessingDate = processDateTime;
 
