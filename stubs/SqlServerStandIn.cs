@@ -84,7 +84,7 @@ namespace SqlServerStandIn {
             for (int i = 0; i < parts.Length; i++) {
                 if (i % 2 == 1) {
                     database = parts[i];
-                } else if (parts[i].Trim().Length > 0) {
+                } else if (Regex.Replace(parts[i], "--.*", "").Trim().Length > 0) {
                     lock (Gate) {
                         using (SqliteConnection connection = Open(folder, database)) {
                             using (SqliteCommand command = connection.CreateCommand()) {
