@@ -312,7 +312,7 @@ namespace SqlServerStandIn {
         /// <summary>
         /// Rewrites the T-SQL forms that SQLite lacks.
         /// </summary>
-        internal static string Translate(string sql) {
+        private static string Translate(string sql) {
             if (Regex.IsMatch(sql, @"^\s*create\s+table", RegexOptions.IgnoreCase | RegexOptions.Multiline)) {
                 // SQL Server compares uniqueidentifiers whatever case they were written in.
                 sql = Regex.Replace(sql, @"\buniqueidentifier\b", "uniqueidentifier collate nocase", RegexOptions.IgnoreCase);
@@ -362,15 +362,11 @@ namespace SqlServerStandIn {
             switch (info.Type) {
                 case 0x24:
                     return new Guid(message.Skip(start).Take(16).ToArray()).ToString();
-                case 0x68:
-                    return message[start] != 0;
                 case 0x6D:
-                    return length == 4 ? BitConverter.ToSingle(message, start) : BitConverter.ToDouble(message, start);
+                    return BitConverter.ToDouble(message, start);
                 case 0x6F:
                     return new DateTime(1900, 1, 1).AddDays(BitConverter.ToInt32(message, start))
                         .AddTicks((long)Math.Round(BitConverter.ToUInt32(message, start + 4) * (TimeSpan.TicksPerSecond / 300.0)));
-                case 0x26:
-                    return length == 8 ? BitConverter.ToInt64(message, start) : length == 4 ? BitConverter.ToInt32(message, start) : length == 2 ? BitConverter.ToInt16(message, start) : message[start];
                 default:
                     throw new NotSupportedException("TDS type 0x" + info.Type.ToString("X2"));
             }
@@ -486,17 +482,15 @@ namespace SqlServerStandIn {
             }
 
             private static TypeInfo TypeOf(string declared, object sample) {
-                if (declared.Contains("uniqueidentifier") || (declared.Length == 0 && sample is Guid)) {
+                if (declared.Contains("uniqueidentifier")) {
                     return new TypeInfo { Type = 0x24, Length = 16 };
-                } else if (declared.Contains("date") || (declared.Length == 0 && sample is DateTime)) {
+                } else if (declared.Contains("date")) {
                     return new TypeInfo { Type = 0x6F, Length = 8 };
-                } else if (declared.Contains("bit") || (declared.Length == 0 && sample is bool)) {
+                } else if (declared.Contains("bit")) {
                     return new TypeInfo { Type = 0x68, Length = 1 };
-                } else if (declared.Contains("bigint")) {
-                    return new TypeInfo { Type = 0x26, Length = 8 };
-                } else if (declared.Contains("int") || (declared.Length == 0 && (sample is long || sample is int))) {
+                } else if (declared.Contains("int") || (declared.Length == 0 && sample is long)) {
                     return new TypeInfo { Type = 0x26, Length = 4 };
-                } else if (declared.Contains("float") || declared.Contains("real") || (declared.Length == 0 && sample is double)) {
+                } else if (declared.Contains("float")) {
                     return new TypeInfo { Type = 0x6D, Length = 8 };
                 }
                 return new TypeInfo { Type = 0xE7 };
@@ -525,7 +519,7 @@ namespace SqlServerStandIn {
                         data = new[] { Convert.ToBoolean(value) ? (byte)1 : (byte)0 };
                         break;
                     case 0x26:
-                        data = type.Length == 8 ? BitConverter.GetBytes(Convert.ToInt64(value)) : BitConverter.GetBytes(Convert.ToInt32(value));
+                        data = BitConverter.GetBytes(Convert.ToInt32(value));
                         break;
                     case 0x6D:
                         data = BitConverter.GetBytes(Convert.ToDouble(value, CultureInfo.InvariantCulture));
