@@ -231,7 +231,9 @@ namespace PayGateGDPR {
 
             command.Connection.Open();
 
-            Guid groupId = new Guid(command.ExecuteScalar().ToString());
+            // No row or a null group id gives Guid.Empty, the group of the placeholder row.
+            object groupIdValue = command.ExecuteScalar();
+            Guid groupId = groupIdValue == null || groupIdValue is DBNull ? Guid.Empty : new Guid(groupIdValue.ToString());
 
             command.Connection.Close();
 

@@ -1,6 +1,7 @@
 -- Sample data for the SQL Server stand-in: three customers and, in PgBacs, their payments.
 -- Payment ...0001 has 100-character records, one of them a CONTRA record; ...0002 has 106-character
--- records that carry their own yyddd date; ...0003 has no payment lines; ...0004 is another customer's.
+-- records that carry their own yyddd date and no group; ...0003 has no payment lines; ...0004 is another
+-- customer's.
 USE Paygate;
 INSERT INTO customer (paygateId, name) VALUES
     ('11111111-1111-4111-8111-111111111111', 'default'),
@@ -24,6 +25,6 @@ INSERT INTO IntelligibleSummary (PaymentId, PaygateId, ProcessingDate) VALUES
 
 INSERT INTO PrepedSubs (Id, GroupId) VALUES
     ('AAAAAAAA-0000-4000-8000-000000000001', '99999999-0000-4000-8000-000000000001'),
-    ('AAAAAAAA-0000-4000-8000-000000000002', '99999999-0000-4000-8000-000000000002'),
+    ('AAAAAAAA-0000-4000-8000-000000000002', NULL),
     ('AAAAAAAA-0000-4000-8000-000000000003', '99999999-0000-4000-8000-000000000003'),
     ('AAAAAAAA-0000-4000-8000-000000000004', '99999999-0000-4000-8000-000000000004');

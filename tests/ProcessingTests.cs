@@ -33,14 +33,15 @@ namespace PayGateGDPR.Tests {
                 Assert.True(Harness.Control<Button>(form, "buttonClose").Enabled);
             }
 
-            // No row for the CONTRA record, none for the other customer's payment 4, and a
-            // placeholder for payment 3, which has no payment lines.
+            // No row for the CONTRA record, none for the other customer's payment 4, an empty
+            // group for payment 2, which has none, and a placeholder for payment 3, which has no
+            // payment lines.
             Assert.Equal(new[] {
                 Payment + "1|200000|12345678|99|401234|87654321|12.5|2026-11-02|J SMITH|INV0001|" + Group + "1|" + Harness.Customer,
                 Payment + "1|300000|23456789|17|401234|87654321|99.99|2026-11-02|A JONES|INV0002|" + Group + "1|" + Harness.Customer,
                 Payment + "1|400000|34567890|99|401234|87654321|5|2026-11-02|B BROWN|INV0003|" + Group + "1|" + Harness.Customer,
-                Payment + "2|500000|45678901|99|401234|87654321|20|2026-11-06|C GREEN|INV0004|" + Group + "2|" + Harness.Customer,
-                Payment + "2|600000|56789012|99|401234|87654321|30|2026-11-07|D WHITE|INV0005|" + Group + "2|" + Harness.Customer,
+                Payment + "2|500000|45678901|99|401234|87654321|20|2026-11-06|C GREEN|INV0004|" + Guid.Empty + "|" + Harness.Customer,
+                Payment + "2|600000|56789012|99|401234|87654321|30|2026-11-07|D WHITE|INV0005|" + Guid.Empty + "|" + Harness.Customer,
                 Payment + "3||||||0||||" + Guid.Empty + "|" + Harness.Customer,
             }, Harness.LookupRows());
         }
