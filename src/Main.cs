@@ -207,7 +207,11 @@ namespace PayGateGDPR {
             buttonSaveLog.Visible = true;
             buttonStop.Visible = false;
 
-            AddToLog("Job complete");
+            // A failure in the worker is shown in place of the line that reports success.
+            if (e.Error != null)
+                AddToLog("Job failed - " + e.Error.Message);
+            else
+                AddToLog("Job complete");
         }
 
         /// <summary>

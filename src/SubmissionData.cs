@@ -95,101 +95,113 @@ namespace PayGateGDPR {
 
                 // Each stored row is split and bulk copied on its own, so cancellation can take
                 // effect between rows.
-                foreach (DataRow r in dta.Rows) {
-                    string data = r["data"] as string;
-                    int lineLength = (r["LineLength"] as int?) ?? 0;
-                    rowCount++;
-                    Console.WriteLine($"Processing row {rowCount} of {dta.Rows.Count}");
+                try {
+                    foreach (DataRow r in dta.Rows) {
+                        string data = r["data"] as string;
+                        int lineLength = (r["LineLength"] as int?) ?? 0;
+                        rowCount++;
+                        Console.WriteLine($"Processing row {rowCount} of {dta.Rows.Count}");
 
-                    // Without column mappings SqlBulkCopy matches columns by position. This order
-                    // must therefore follow the SubmissionDataLookup table, and the names here are
-                    // not used for matching.
-                    using (DataTable batch = new DataTable("SubmissionDataLookup")) {
-                        batch.Columns.Add("SubmissionDataLookupId", typeof(Guid));
-                        batch.Columns.Add("PaygateId", typeof(Guid));
-                        batch.Columns.Add("PaymentId", typeof(Guid));
-                        batch.Columns.Add("SortCode", typeof(string));
-                        batch.Columns.Add("AccountNumber", typeof(string));
-                        batch.Columns.Add("AccountName", typeof(string));
-                        batch.Columns.Add("OutboundSortCode", typeof(string));
-                        batch.Columns.Add("OutboundAccountNumber", typeof(string));
-                        batch.Columns.Add("Reference", typeof(string));
-                        batch.Columns.Add("GroupId", typeof(Guid));
-                        batch.Columns.Add("TransactionCode", typeof(string));
-                        batch.Columns.Add("Amount", typeof(double));
-                        batch.Columns.Add("ProcessingDate", typeof(DateTime));
+                        // Without column mappings SqlBulkCopy matches columns by position. This order
+                        // must therefore follow the SubmissionDataLookup table, and the names here are
+                        // not used for matching.
+                        using (DataTable batch = new DataTable("SubmissionDataLookup")) {
+                            batch.Columns.Add("SubmissionDataLookupId", typeof(Guid));
+                            batch.Columns.Add("PaygateId", typeof(Guid));
+                            batch.Columns.Add("PaymentId", typeof(Guid));
+                            batch.Columns.Add("SortCode", typeof(string));
+                            batch.Columns.Add("AccountNumber", typeof(string));
+                            batch.Columns.Add("AccountName", typeof(string));
+                            batch.Columns.Add("OutboundSortCode", typeof(string));
+                            batch.Columns.Add("OutboundAccountNumber", typeof(string));
+                            batch.Columns.Add("Reference", typeof(string));
+                            batch.Columns.Add("GroupId", typeof(Guid));
+                            batch.Columns.Add("TransactionCode", typeof(string));
+                            batch.Columns.Add("Amount", typeof(double));
+                            batch.Columns.Add("ProcessingDate", typeof(DateTime));
 
-                        // Data is cut into records of LineLength characters: 300 characters with
-                        // LineLength 100 give three records. LineLength must be positive for the
-                        // loop to advance.
-                        while (data.Length > 0) {
-                            string sub = new string(data.Take(lineLength).ToArray());
-                            data = new string(data.Skip(lineLength).ToArray());
+                            // Data is cut into records of LineLength characters: 300 characters with
+                            // LineLength 100 give three records. LineLength must be positive for the
+                            // loop to advance.
+                            while (data.Length > 0) {
+                                string sub = new string(data.Take(lineLength).ToArray());
+                                data = new string(data.Skip(lineLength).ToArray());
 
-                            // Any record containing CONTRA anywhere is skipped.
-                            if (!sub.Contains("CONTRA")) {
-                                // Fixed offsets: sort code 0-5, account 6-13, transaction code
-                                // 15-16, outbound sort code 17-22 and account 23-30, amount 35-45,
-                                // reference 64-81, name 82-99. A kept record shorter than 100
-                                // characters makes Substring throw.
-                                string SortCode = sub.Substring(0, 6);
-                                string AccountNumber = sub.Substring(6, 8);
-                                string Transactioncode = sub.Substring(15, 2);
-                                string OutboundSortCode = sub.Substring(17, 6);
-                                string OutboundAccountNumber = sub.Substring(23, 8);
-                                // The amount is held in hundredths, so 00000012345 becomes 123.45.
-                                double Amount = int.Parse(sub.Substring(35, 11)) / 100.0;
-                                string reference = sub.Substring(64, 18).Trim();
+                                // Any record containing CONTRA anywhere is skipped.
+                                if (!sub.Contains("CONTRA")) {
+                                    // Fixed offsets: sort code 0-5, account 6-13, transaction code
+                                    // 15-16, outbound sort code 17-22 and account 23-30, amount 35-45,
+                                    // reference 64-81, name 82-99. A kept record shorter than 100
+                                    // characters makes Substring throw.
+                                    string SortCode = sub.Substring(0, 6);
+                                    string AccountNumber = sub.Substring(6, 8);
+                                    string Transactioncode = sub.Substring(15, 2);
+                                    string OutboundSortCode = sub.Substring(17, 6);
+                                    string OutboundAccountNumber = sub.Substring(23, 8);
+                                    // The amount is held in hundredths, so 00000012345 becomes 123.45.
+                                    double Amount = int.Parse(sub.Substring(35, 11)) / 100.0;
+                                    string reference = sub.Substring(64, 18).Trim();
 
-                                string AccountName = sub.Substring(82, 18).Trim();
+                                    string AccountName = sub.Substring(82, 18).Trim();
 
-                                DateTime ProcessingDate = processDateTime;
+                                    DateTime ProcessingDate = processDateTime;
 
-                                // Longer records carry their own day-numbered date at 100-105,
-                                // which replaces the date from IntelligibleSummary.
-                                if (lineLength > 100) {
-                                    // This is the only file format that has 121 with processing date
-                                    ProcessingDate = JulianDateToDateTime(sub.Substring(100, 6).Trim());
+                                    // Longer records carry their own day-numbered date at 100-105,
+                                    // which replaces the date from IntelligibleSummary.
+                                    if (lineLength > 100) {
+                                        // This is the only file format that has 121 with processing date
+                                        ProcessingDate = JulianDateToDateTime(sub.Substring(100, 6).Trim());
+                                    }
+
+                                    batch.Rows.Add(
+                                        Guid.NewGuid(),
+                                        paygateId,
+                                        paymentId,
+                                        SortCode,
+                                        AccountNumber,
+                                        AccountName,
+                                        OutboundSortCode,
+                                        OutboundAccountNumber,
+                                        reference,
+                                        groupId,
+                                        Transactioncode,
+                                        Amount,
+                                        ProcessingDate
+                                    );
                                 }
+                            }
 
-                                batch.Rows.Add(
-                                    Guid.NewGuid(),
-                                    paygateId,
-                                    paymentId,
-                                    SortCode,
-                                    AccountNumber,
-                                    AccountName,
-                                    OutboundSortCode,
-                                    OutboundAccountNumber,
-                                    reference,
-                                    groupId,
-                                    Transactioncode,
-                                    Amount,
-                                    ProcessingDate
-                                );
+                            using (var s = new SqlBulkCopy(connection)) {
+                                connection.Open();
+                                s.BulkCopyTimeout = 300; //5 minutes
+                                s.DestinationTableName = "SubmissionDataLookup";
+                                s.WriteToServer(batch);
+                                connection.Close();
+                            }
+
+                            // Rows already copied for this payment are deleted, so it has no lookup
+                            // rows and is picked up whole on the next run.
+                            if (worker.CancellationPending) {
+                                // This payment is no longer fully processed, so lets cleanup to make sure we only work from fully counted records.
+                                SqlCommand cleanupCommand = new SqlCommand("Delete from SubmissionDataLookup where PaymentId = @PaymentId", connection);
+                                cleanupCommand.Parameters.AddWithValue("@PaymentId", paymentId);
+                                connection.Open();
+                                cleanupCommand.ExecuteNonQuery();
+                                connection.Close();
+                                break;
                             }
                         }
-
-                        using (var s = new SqlBulkCopy(connection)) {
-                            connection.Open();
-                            s.BulkCopyTimeout = 300; //5 minutes
-                            s.DestinationTableName = "SubmissionDataLookup";
-                            s.WriteToServer(batch);
-                            connection.Close();
-                        }
-
-                        // Rows already copied for this payment are deleted, so it has no lookup
-                        // rows and is picked up whole on the next run.
-                        if (worker.CancellationPending) {
-                            // This payment is no longer fully processed, so lets cleanup to make sure we only work from fully counted records.
-                            SqlCommand cleanupCommand = new SqlCommand("Delete from SubmissionDataLookup where PaymentId = @PaymentId", connection);
-                            cleanupCommand.Parameters.AddWithValue("@PaymentId", paymentId);
-                            connection.Open();
-                            cleanupCommand.ExecuteNonQuery();
-                            connection.Close();
-                            break;
-                        }
                     }
+                } catch {
+                    // A row that fails leaves the payment part written, so its rows are deleted as
+                    // on a stop and the error goes on to the caller.
+                    SqlCommand cleanupCommand = new SqlCommand("Delete from SubmissionDataLookup where PaymentId = @PaymentId", connection);
+                    cleanupCommand.Parameters.AddWithValue("@PaymentId", paymentId);
+                    connection.Close();
+                    connection.Open();
+                    cleanupCommand.ExecuteNonQuery();
+                    connection.Close();
+                    throw;
                 }
             }
         }

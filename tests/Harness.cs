@@ -71,10 +71,10 @@ namespace PayGateGDPR.Tests {
             return Control<ListBox>(form, "listBoxLog").Items.Cast<string>().Select(line => line.Substring(line.IndexOf(" - ") + 3)).ToList();
         }
 
-        /// <summary>Runs the form's events until the log shows the line.</summary>
+        /// <summary>Runs the form's events until a line of the log starts with the text.</summary>
         internal static List<string> WaitForLog(Main form, string line) {
             DateTime end = DateTime.Now.AddSeconds(60);
-            while (!Log(form).Contains(line)) {
+            while (!Log(form).Any(logged => logged.StartsWith(line))) {
                 if (DateTime.Now > end) {
                     throw new TimeoutException(string.Join(Environment.NewLine, Log(form)));
                 }
@@ -82,6 +82,14 @@ namespace PayGateGDPR.Tests {
                 Thread.Sleep(10);
             }
             return Log(form);
+        }
+
+        /// <summary>Runs a statement on the PgBacs database through SqlClient.</summary>
+        internal static void ExecuteOnPgBacs(string sql) {
+            using (SqlConnection connection = new SqlConnection(new PgConfigurationFile().ConnectionString(PgConfigurationFile.Database.PgBacs))) {
+                connection.Open();
+                new SqlCommand(sql, connection).ExecuteNonQuery();
+            }
         }
 
         /// <summary>The SubmissionDataLookup rows, read back through SqlClient, a line each.</summary>

@@ -47,6 +47,22 @@ namespace PayGateGDPR.Tests {
         }
 
         [Fact]
+        public void PaymentWithABadAmountKeepsNoRowsAndTheJobFails() {
+            Harness.UseStandIn();
+            // Payment 1's second line, copied after its first, gets an amount that is not a number.
+            Harness.ExecuteOnPgBacs("update SubmissionData set data = replace(data, '00000000500', '000000005X0') where SortOrder = 2");
+            using (Main form = Harness.ShowMain()) {
+                Harness.WaitForLog(form, "Ready to start check");
+                Harness.Control<Button>(form, "buttonStart").PerformClick();
+                List<string> log = Harness.WaitForLog(form, "Job failed - ");
+
+                Assert.DoesNotContain("Finished processing non GDPR compliant payments", log);
+                Assert.DoesNotContain("Job complete", log);
+            }
+            Assert.DoesNotContain(Harness.LookupRows(), row => row.StartsWith(Payment + "1"));
+        }
+
+        [Fact]
         public void StoppedPaymentKeepsNoRowsAndIsPickedUpAgain() {
             Harness.UseStandIn();
             Guid customer = new Guid(Harness.Customer);
