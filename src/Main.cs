@@ -47,8 +47,8 @@ namespace PayGateGDPR {
         (string name, Guid paygateId) customer;
 
         /// <summary>
-        /// Becomes true once any database connects and is never reset; it decides whether Start is
-        /// enabled.
+        /// Becomes true once any database connects and is never reset; when the check succeeds, it
+        /// decides whether Start is enabled.
         /// </summary>
         bool databasesFoundToExport=  false;
 
@@ -321,7 +321,11 @@ namespace PayGateGDPR {
             buttonClose.Enabled = true;
             progressBar.Hide();
 
-            if (databasesFoundToExport) {
+            // A failure in the worker, such as the customer list not being read while another
+            // database connects, leaves Start disabled.
+            if (databasesFoundToExport && e.Error != null) {
+                AddToLog("Database check failed - " + e.Error.Message);
+            } else if (databasesFoundToExport) {
                 buttonStart.Enabled = true;
                 AddToLog("Ready to start check");
             } else {

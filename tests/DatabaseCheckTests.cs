@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Windows.Forms;
 using Xunit;
@@ -39,6 +40,20 @@ namespace PayGateGDPR.Tests {
                     "Ready to start check",
                 }, log.Skip(1));
                 Assert.True(Harness.Control<Button>(form, "buttonStart").Enabled);
+                Assert.True(Harness.Control<Button>(form, "buttonClose").Enabled);
+            }
+        }
+
+        [Fact]
+        public void UnreadableCustomerListLeavesStartDisabled() {
+            Harness.UseStandIn();
+            File.WriteAllText(PgConfigurationFile.Path, File.ReadAllText(PgConfigurationFile.Path).Replace("Catalog=Paygate;", "Catalog=Nowhere;"));
+            using (Main form = Harness.ShowMain()) {
+                List<string> log = Harness.WaitForLog(form, "Database check failed - ");
+
+                Assert.Contains("Checking PgBacs database - Ok", log);
+                Assert.DoesNotContain("Ready to start check", log);
+                Assert.False(Harness.Control<Button>(form, "buttonStart").Enabled);
                 Assert.True(Harness.Control<Button>(form, "buttonClose").Enabled);
             }
         }
