@@ -37,13 +37,13 @@ namespace PayGateGDPR {
             // A payment counts as unprocessed while it has no SubmissionDataLookup row at all.
             // This is why a payment without lines gets a placeholder row and a cancelled one has
             // its rows deleted.
-            string paymentmentNeededSql = "select distinct sd.Id PaymentId from SubmissionData sd "
+            string paymentNeededSql = "select distinct sd.Id PaymentId from SubmissionData sd "
                 + "join IntelligibleSummary intsum on intsum.PaymentId = sd.Id "
                 + "where Id not in (select distinct PaymentId from SubmissionDataLookup) "
                 + "and intsum.PaygateId = @PaygateId ";
 
             using (SqlConnection connection = new SqlConnection(pgConf.ConnectionString(PgConfigurationFile.Database.PgBacs))) {
-                SqlCommand command = new SqlCommand(paymentmentNeededSql, connection);
+                SqlCommand command = new SqlCommand(paymentNeededSql, connection);
                 command.CommandTimeout = 600; //10 minutes
 
                 command.Parameters.AddWithValue("@PaygateId", paygateId);
@@ -68,9 +68,9 @@ namespace PayGateGDPR {
                 SqlCommand command = new SqlCommand("select * from SubmissionData where Id = @PaymentId and IsPaymentLine = 1 order by SortOrder asc", connection);
                 command.Parameters.AddWithValue("@PaymentId", paymentId);
 
-                SqlDataAdapter adapter1 = new SqlDataAdapter(command);
+                SqlDataAdapter adapter = new SqlDataAdapter(command);
                 DataTable dta = new DataTable();
-                adapter1.Fill(dta);
+                adapter.Fill(dta);
 
                 // Both helpers open and close the connection themselves, so it must be closed when
                 // they are called.
@@ -112,8 +112,8 @@ namespace PayGateGDPR {
                             batch.Columns.Add("SortCode", typeof(string));
                             batch.Columns.Add("AccountNumber", typeof(string));
                             batch.Columns.Add("AccountName", typeof(string));
-                            batch.Columns.Add("OutboundSortCode", typeof(string));
-                            batch.Columns.Add("OutboundAccountNumber", typeof(string));
+                            batch.Columns.Add("OriginatingSortCode", typeof(string));
+                            batch.Columns.Add("OriginatingAccountNumber", typeof(string));
                             batch.Columns.Add("Reference", typeof(string));
                             batch.Columns.Add("GroupId", typeof(Guid));
                             batch.Columns.Add("TransactionCode", typeof(string));
@@ -130,14 +130,14 @@ namespace PayGateGDPR {
                                 // Any record containing CONTRA anywhere is skipped.
                                 if (!sub.Contains("CONTRA")) {
                                     // Fixed offsets: sort code 0-5, account 6-13, transaction code
-                                    // 15-16, outbound sort code 17-22 and account 23-30, amount 35-45,
+                                    // 15-16, originating sort code 17-22 and account 23-30, amount 35-45,
                                     // reference 64-81, name 82-99. A kept record shorter than 100
                                     // characters makes Substring throw.
                                     string SortCode = sub.Substring(0, 6);
                                     string AccountNumber = sub.Substring(6, 8);
-                                    string Transactioncode = sub.Substring(15, 2);
-                                    string OutboundSortCode = sub.Substring(17, 6);
-                                    string OutboundAccountNumber = sub.Substring(23, 8);
+                                    string TransactionCode = sub.Substring(15, 2);
+                                    string OriginatingSortCode = sub.Substring(17, 6);
+                                    string OriginatingAccountNumber = sub.Substring(23, 8);
                                     // The amount is held in hundredths, so 00000012345 becomes 123.45.
                                     double Amount = int.Parse(sub.Substring(35, 11)) / 100.0;
                                     string reference = sub.Substring(64, 18).Trim();
@@ -160,11 +160,11 @@ namespace PayGateGDPR {
                                         SortCode,
                                         AccountNumber,
                                         AccountName,
-                                        OutboundSortCode,
-                                        OutboundAccountNumber,
+                                        OriginatingSortCode,
+                                        OriginatingAccountNumber,
                                         reference,
                                         groupId,
-                                        Transactioncode,
+                                        TransactionCode,
                                         Amount,
                                         ProcessingDate
                                     );
