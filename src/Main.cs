@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.Data.SqlClient;
 using System.Drawing;
 using System.IO;
 using System.Text;
@@ -115,7 +116,7 @@ namespace PayGateGDPR {
         /// <param name="sender">The object that raised this event.</param>
         /// <param name="e">Event arguments.</param>
         private void BackgroundWorkerProcessDoWork(object sender, DoWorkEventArgs e) {
-            string completedSuccessfullyMessage = string.Empty;
+            string completionMessage;
             BackgroundWorker worker = sender as BackgroundWorker;
 
             // Customers are handled one after another; cancellation is checked after each payment
@@ -175,11 +176,11 @@ namespace PayGateGDPR {
             // The message depends on whether a stop was requested, not on whether the last payment
             // finished.
             if (worker.CancellationPending)
-                completedSuccessfullyMessage = "Cancelled processing non GDPR compliant payments, you must re-run this application to complete processing";
+                completionMessage = "Cancelled processing non GDPR compliant payments, you must re-run this application to complete processing";
             else
-                completedSuccessfullyMessage = "Finished processing non GDPR compliant payments";
+                completionMessage = "Finished processing non GDPR compliant payments";
 
-            worker.ReportProgress(100, completedSuccessfullyMessage);
+            worker.ReportProgress(100, completionMessage);
         }
 
         /// <summary>
@@ -273,10 +274,10 @@ namespace PayGateGDPR {
 
             // The customer list always comes from the Paygate database; the customer named
             // 'default' is excluded.
-            using (System.Data.SqlClient.SqlConnection con = new System.Data.SqlClient.SqlConnection(pgConf.ConnectionString(PgConfigurationFile.Database.Paygate))) {
-                System.Data.SqlClient.SqlCommand cmd = new System.Data.SqlClient.SqlCommand("select paygateId, name from customer where name <> 'default'", con);
+            using (SqlConnection con = new SqlConnection(pgConf.ConnectionString(PgConfigurationFile.Database.Paygate))) {
+                SqlCommand cmd = new SqlCommand("select paygateId, name from customer where name <> 'default'", con);
                 con.Open();
-                System.Data.SqlClient.SqlDataReader r = cmd.ExecuteReader();
+                SqlDataReader r = cmd.ExecuteReader();
 
                 customers = new List<(string name, Guid paygateId)>();
 
@@ -313,7 +314,7 @@ namespace PayGateGDPR {
         }
 
         /// <summary>
-        /// Handle the busily checking the databases being completed.
+        /// Handle the database check being completed.
         /// </summary>
         /// <param name="sender">The object that raised this event.</param>
         /// <param name="e">Event arguments.</param>
@@ -381,7 +382,7 @@ namespace PayGateGDPR {
         /// Handle the start button being pressed on the form.
         /// </summary>
         /// <param name="sender">The object that raised this event.</param>
-        /// <param name="e">Event arguemnts.</param>
+        /// <param name="e">Event arguments.</param>
         private void ButtonStartClick(object sender, EventArgs e) {
             // Close is disabled while processing so the form cannot be closed mid-run; Stop takes
             // Start's place.
@@ -411,10 +412,10 @@ namespace PayGateGDPR {
        
         private void buttonSaveLog_Click(object sender, EventArgs e)
         {
-            SaveFileDialog Save = new SaveFileDialog();
-            Save.Filter = "Text File (*.txt)|*.txt";
-            if (Save.ShowDialog() == DialogResult.OK)
-                WriteLogToDisk(Save.FileName);
+            SaveFileDialog saveFileDialog = new SaveFileDialog();
+            saveFileDialog.Filter = "Text File (*.txt)|*.txt";
+            if (saveFileDialog.ShowDialog() == DialogResult.OK)
+                WriteLogToDisk(saveFileDialog.FileName);
         }
         #endregion Methods
 

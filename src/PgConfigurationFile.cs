@@ -92,7 +92,7 @@ namespace PayGateGDPR {
         }
 
         /// <summary>
-        /// Determines if the configuraion file exists.
+        /// Determines if the configuration file exists.
         /// </summary>
         /// <returns>True if the file exists, false otherwise.</returns>
         internal virtual bool Exists() {
